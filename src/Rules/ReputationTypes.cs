@@ -30,6 +30,62 @@ namespace LordsLadies.Rules
         }
     }
 
+    /// A player's standing as the world shows it. Clear is Blue's other name: a player never
+    /// announced counts as clear, and an innocent is not told so.
+    public enum Notoriety { Blue, Grey, Red, Clear = Blue }
+
+    public enum CrimeKind { Assault, Murder }
+
+    /// One crime as the engine raises it.
+    public sealed class CrimeInfo
+    {
+        public CrimeKind Kind;
+        public long CriminalId;
+        public string CriminalName;
+        public long VictimId;
+        public string VictimName;
+        public Vec3 Position;
+        /// True when the criminal was not already grey.
+        public bool NewCriminal;
+    }
+
+    /// One player's part of an award: the share asked for and what the clamps applied.
+    public sealed class Credit
+    {
+        public long PlayerId;
+        public int FameShare;
+        public int KarmaShare;
+        public int FameApplied;
+        public int KarmaApplied;
+    }
+
+    public sealed class HitResult
+    {
+        public bool Crime;
+        public bool NewCriminal;
+    }
+
+    /// What every player may know of another.
+    public sealed class PublicState
+    {
+        public int Fame;
+        public int Karma;
+        public Notoriety Notoriety;
+    }
+
+    /// What a creature is worth, and whether its own table row said so.
+    public sealed class CreatureValue
+    {
+        public int Fame;
+        public int Karma;
+        public bool FromTable;
+    }
+
+    public enum ReportResult { Declined, UnknownKiller, TooSoon, Recorded }
+
+    /// How much of the fame and karma title a nameplate shows, stored and sent as 0 to 3.
+    public enum RepStyle { Full, WordOnly, RankOnly, Hidden }
+
     /// One character's whole record, server-side (docs/design.md section 13.2).
     public sealed class CharacterRecord
     {

@@ -4,7 +4,7 @@ using LordsLadies.Rules;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
-using static LordsLadies.CompendiumUi;
+using static LordsLadies.Titles.CompendiumUi;
 
 namespace LordsLadies.Titles
 {

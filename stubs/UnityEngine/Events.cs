@@ -1,0 +1,25 @@
+// Stands in for UnityEngine.Events: listeners added, removed and invoked.
+using System.Collections.Generic;
+
+namespace UnityEngine.Events
+{
+    public delegate void UnityAction();
+    public delegate void UnityAction<T0>(T0 arg0);
+
+    public abstract class UnityEventBase { }
+
+    public class UnityEvent : UnityEventBase
+    {
+        private readonly List<UnityAction> m_calls = new List<UnityAction>();
+        public void AddListener(UnityAction call) => m_calls.Add(call);
+        public void RemoveListener(UnityAction call) => m_calls.Remove(call);
+        public void Invoke() { foreach (UnityAction a in m_calls.ToArray()) a(); }
+    }
+
+    public class UnityEvent<T0> : UnityEventBase
+    {
+        private readonly List<UnityAction<T0>> m_calls = new List<UnityAction<T0>>();
+        public void AddListener(UnityAction<T0> call) => m_calls.Add(call);
+        public void Invoke(T0 arg0) { foreach (UnityAction<T0> a in m_calls.ToArray()) a(arg0); }
+    }
+}
