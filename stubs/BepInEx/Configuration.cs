@@ -19,7 +19,6 @@ namespace BepInEx.Configuration
 
         public override bool Equals(object obj) => obj is ConfigDefinition d && d.Section == Section && d.Key == Key;
         public override int GetHashCode() => (Section + "\n" + Key).GetHashCode();
-        public override string ToString() => Section + "." + Key;
     }
 
     public abstract class AcceptableValueBase

@@ -10,9 +10,8 @@ namespace ServerSync
     {
         private readonly List<ConfigEntryBase> m_entries = new List<ConfigEntryBase>();
 
-        public ConfigSync(string name) { Name = name; }
+        public ConfigSync(string name) { }
 
-        public string Name { get; }
         public string DisplayName { get; set; }
         public string CurrentVersion { get; set; }
         public bool ModRequired { get; set; }

@@ -38,7 +38,7 @@ namespace UnityEngine.UI
 
     public struct Navigation
     {
-        public enum Mode { None = 0, Automatic = 3 }
+        public enum Mode { None = 0 }
         public Mode mode { get; set; }
     }
 

@@ -26,7 +26,6 @@ public class ZRpc
 {
     private readonly ISocket m_socket;
     public ZRpc(ISocket socket) { m_socket = socket; }
-    public ISocket GetSocket() => m_socket;
 
     public static void Serialize(object[] parameters, ref ZPackage pkg)
     {
@@ -274,7 +273,6 @@ public class ZPackage
 
     public byte[] GetArray() => m_stream.ToArray();
     public int Size() => (int)m_stream.Length;
-    public void SetPos(int pos) => m_stream.Position = pos;
 
     public void Write(int data) => m_writer.Write(data);
     public void Write(long data) => m_writer.Write(data);

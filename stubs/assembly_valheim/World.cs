@@ -136,7 +136,7 @@ public class World
 
 public class FileHelpers
 {
-    public enum FileSource { Auto, Local, Legacy, Cloud }
+    public enum FileSource { Local = 1, Cloud = 3 }
 }
 
 public class SaveSystem
