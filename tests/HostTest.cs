@@ -43,9 +43,15 @@ namespace LordsLadies.Tests
             StartWorld(false);
         }
 
-        protected void StartWorld(bool female)
+        /// <summary>A new world hosted by Ann; havens, when given, is the world's safe havens file.</summary>
+        protected void StartWorld(bool female, string havens = null)
         {
             WorldName = "World" + ++s_worlds;
+            if (havens != null)
+            {
+                Directory.CreateDirectory(WorldsPath(""));
+                File.WriteAllText(WorldsPath(WorldName + ".lordsladies-havens.json"), havens);
+            }
             Host.StartWorld("Ann", female, WorldName);
         }
 

@@ -158,10 +158,7 @@ namespace LordsLadies.Tests
         [Fact]
         public void PvpCrime_NoneInsideASafeHaven()
         {
-            Directory.CreateDirectory(WorldsPath(""));
-            File.WriteAllText(WorldsPath("World" + (int.Parse(WorldName.Substring(5)) + 1) + ".lordsladies-havens.json"),
-                "{\"territories\":[{\"name\":\"Town\",\"shape\":\"Rectangle\",\"pvp\":\"ForcedOff\",\"x\":0,\"z\":0,\"halfX\":50,\"halfZ\":50}]}");
-            StartWorld(false);
+            StartWorld(false, "{\"territories\":[{\"name\":\"Town\",\"shape\":\"Rectangle\",\"pvp\":\"ForcedOff\",\"x\":0,\"z\":0,\"halfX\":50,\"halfZ\":50}]}");
             Lines("/spawn", "/pvp me on", "/join Bob", "/pvp Bob on", "/wait 1", "/hit Bob");
             Assert.Contains("1 safe haven(s)", Text);
             Assert.False(LordsReputation.IsCriminal(IdOf("Bob")));
