@@ -18,9 +18,7 @@ public class Terminal : MonoBehaviour
 
     public class ConsoleEventArgs
     {
-        public string[] Args;
         public string ArgsAll;
-        public string FullLine;
         public Terminal Context;
     }
 
@@ -66,8 +64,6 @@ public class Terminal : MonoBehaviour
         }
         command.Run(new ConsoleEventArgs
         {
-            FullLine = line,
-            Args = line.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries),
             ArgsAll = space < 0 ? "" : line.Substring(space + 1).Trim(),
             Context = this,
         });
