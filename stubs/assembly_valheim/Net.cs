@@ -24,8 +24,8 @@ public class ZSocket : ISocket
 
 public class ZRpc
 {
-    private readonly ISocket m_socket;
-    public ZRpc(ISocket socket) { m_socket = socket; }
+    // A connection: RpcGuard tells peers apart by which ZRpc a message came in on.
+    public ZRpc(ISocket socket) { }
 
     public static void Serialize(object[] parameters, ref ZPackage pkg)
     {
