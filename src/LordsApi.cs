@@ -90,8 +90,8 @@ namespace LordsLadies
             // the notoriety this client last received.
             ReputationEngine engine = ReputationServer.Engine;
             return engine != null
-                ? engine.IsCriminal(playerId, ReputationServer.Clock)
-                : NotorietyOf(playerId) == Notoriety.Grey;
+                ? engine.IsCriminal(playerId, ReputationServer.Clock) || engine.IsMurderer(playerId)
+                : NotorietyOf(playerId) != Notoriety.Blue;
         }
 
         /// <summary>The player's notoriety. <see cref="Notoriety.Blue"/> for anyone this ruleset

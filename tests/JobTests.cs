@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using LordsLadies.Reputation;
 using LordsLadies.Rules;
@@ -292,6 +293,15 @@ namespace LordsLadies.Tests
             Assert.Equal(-700, LordsReputation.KarmaOf(IdOf("Bob")));
             Assert.Equal("blue", LordsTitles.LocalNotoriety);
             Assert.True(LordsReputation.AwardFame(IdOf("Bob"), 50) > 0);
+
+            // A murderer is a criminal, from the server's engine and, as on a client, from the synced table.
+            Lines("llrep counts Bob 1 5", "/wait 1");
+            Assert.True(LordsReputation.IsCriminal(IdOf("Bob")));
+            FieldInfo engine = typeof(ReputationServer).GetField("_engine", BindingFlags.NonPublic | BindingFlags.Static);
+            object held = engine.GetValue(null);
+            engine.SetValue(null, null);
+            try { Assert.True(LordsReputation.IsCriminal(IdOf("Bob"))); }
+            finally { engine.SetValue(null, held); }
         }
 
         private static int Count(string text, string part) => (text.Length - text.Replace(part, "").Length) / part.Length;

@@ -162,12 +162,13 @@ namespace LordsLadies.Rules
             Ledger.Prune(now);
         }
 
-        void RefreshNotoriety(long id, double now)
+        // True when the notoriety changed; Changed has then been raised for it.
+        bool RefreshNotoriety(long id, double now)
         {
             var now3 = NotorietyOf(id, now);
             // A player never announced is taken as Clear.
             var before = _shown.TryGetValue(id, out var b) ? b : Notoriety.Clear;
-            if (now3 == before) return;
+            if (now3 == before) return false;
             _shown[id] = now3;
             // Entering red is told first, and leaving red wins over grey, so red to grey reads as
             // "no longer known as a murderer".
@@ -180,6 +181,7 @@ namespace LordsLadies.Rules
             else
                 Say(id, "Your name is clear again.");
             Changed?.Invoke(id);
+            return true;
         }
 
         void Say(long id, string text)
@@ -347,8 +349,7 @@ namespace LordsLadies.Rules
             Dirty = true;
             Say(killer, Both("You have been named a murderer by one of your victims.",
                              ReputationText.KarmaChange(karma)));
-            RefreshNotoriety(killer, now);
-            Changed?.Invoke(killer);
+            if (!RefreshNotoriety(killer, now)) Changed?.Invoke(killer);
             Crime?.Invoke(new CrimeInfo
             {
                 Kind = CrimeKind.Murder,
@@ -415,8 +416,7 @@ namespace LordsLadies.Rules
             // The murder rules receive the current play time along with the new counts.
             MurderRules.SetCounts(rec.Murder, shortTerm, longTerm, rec.PlaySeconds, Settings);
             Dirty = true;
-            RefreshNotoriety(playerId, now);
-            Changed?.Invoke(playerId);
+            if (!RefreshNotoriety(playerId, now)) Changed?.Invoke(playerId);
             return true;
         }
 
@@ -442,8 +442,7 @@ namespace LordsLadies.Rules
             // Also drops this player from the aggression books.
             Book.Forget(playerId);
             Dirty = true;
-            RefreshNotoriety(playerId, now);
-            Changed?.Invoke(playerId);
+            if (!RefreshNotoriety(playerId, now)) Changed?.Invoke(playerId);
             return true;
         }
 
