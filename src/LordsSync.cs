@@ -2,9 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using BepInEx.Configuration;
-using HarmonyLib;
 using ServerSync;
-using UnityEngine;
 
 namespace LordsLadies;
 

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using LordsLadies.Rules;
-using LordsLadies.Titles;
 using UnityEngine;
 
 namespace LordsLadies.Reputation

@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
-using System.Text;
-using BepInEx.Configuration;
 using UnityEngine;
 using LordsLadies.Rules;
 

@@ -1,19 +1,9 @@
-using BepInEx;
-using BepInEx.Configuration;
-using HarmonyLib;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;
-using System.Collections;
 using System.Collections.Generic;
-using System.Collections.Concurrent;
 using System.Globalization;
 using System.IO;
-using System.Security.Cryptography;
-using UnityEngine;
-using System.Reflection.Emit;
-using System.Runtime.CompilerServices;
-using LordsLadies.Rules;
 
 namespace LordsLadies.Rules
 {
@@ -251,9 +241,7 @@ namespace LordsLadies.Rules
             return t != null && t.Type == JTokenType.String ? (string)t ?? "" : "";
         }
     }
-}
-namespace LordsLadies.Rules
-{
+
     internal static class JsonText
     {
         public static JToken Parse(string json)
@@ -275,9 +263,7 @@ namespace LordsLadies.Rules
             return Parse(json) as JObject ?? throw new JsonReaderException("the JSON is not an object");
         }
     }
-}
-namespace LordsLadies.Rules
-{
+
     public sealed class MurderState
     {
         public int ShortTerm;
@@ -371,9 +357,7 @@ namespace LordsLadies.Rules
             return Math.Max(s.LongElapse - playSeconds, 0.0);
         }
     }
-}
-namespace LordsLadies.Rules
-{
+
     // Which players are fighting right now, and who fought a player who dies.
     public sealed class AggressionBook
     {
@@ -525,9 +509,7 @@ namespace LordsLadies.Rules
             foreach (var key in dead) _fights.Remove(key);
         }
     }
-}
-namespace LordsLadies.Rules
-{
+
     // Which reporter already reported which killer, and until when.
     public sealed class ReportLedger
     {
@@ -556,9 +538,7 @@ namespace LordsLadies.Rules
             if (dead != null) foreach (var key in dead) _until.Remove(key);
         }
     }
-}
-namespace LordsLadies.Rules
-{
+
     public sealed class KillRequest
     {
         public string Prefab;

@@ -1,9 +1,6 @@
 using System;
 using HarmonyLib;
 using LordsLadies.Rules;
-using TMPro;
-using UnityEngine;
-using UnityEngine.UI;
 
 namespace LordsLadies.Titles;
 

@@ -2,7 +2,6 @@ using System;
 using System.Globalization;
 using System.Text.RegularExpressions;
 using LordsLadies.Rules;
-using UnityEngine;
 
 namespace LordsLadies.Titles
 {
