@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
 using LordsLadies.Rules;
@@ -35,7 +36,7 @@ namespace LordsLadies.Reputation
             }
             try
             {
-                if (!CreatureTable.TryParse(File.ReadAllText(path), out CreatureTable table, out string error, out System.Collections.Generic.List<string> warnings))
+                if (!CreatureTable.TryParse(File.ReadAllText(path), out CreatureTable table, out string error, out List<string> warnings))
                 {
                     Plugin.Log.LogError("[reputation] " + path + " cannot be used: " + error + "; creature kills will award no fame or karma");
                     return null;
@@ -63,7 +64,7 @@ namespace LordsLadies.Reputation
         internal static bool IsHostile(Character c)
         {
             // A creature without MonsterAI is never hostile, whatever its faction.
-            if (c == null || !(((UnityEngine.Component)c).GetComponent<BaseAI>() is MonsterAI)) return false;
+            if (c == null || !(c.GetComponent<BaseAI>() is MonsterAI)) return false;
             switch (c.m_faction)
             {
                 case Character.Faction.Boss: case Character.Faction.ForestMonsters: case Character.Faction.Undead:

@@ -103,8 +103,8 @@ namespace LordsLadies.Reputation
         internal static int Depth;
         private static IEnumerable<System.Reflection.MethodBase> TargetMethods()
         {
-            yield return HarmonyLib.AccessTools.Method(typeof(EnemyHud), nameof(EnemyHud.ShowHud));
-            yield return HarmonyLib.AccessTools.Method(typeof(EnemyHud), nameof(EnemyHud.UpdateHuds));
+            yield return AccessTools.Method(typeof(EnemyHud), nameof(EnemyHud.ShowHud));
+            yield return AccessTools.Method(typeof(EnemyHud), nameof(EnemyHud.UpdateHuds));
         }
         // Finalizer so a throw inside the HUD method still decrements.
         private static void Prefix() { Depth++; }

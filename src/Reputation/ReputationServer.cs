@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.IO;
 using UnityEngine;
 using LordsLadies.Rules;
 
@@ -22,7 +23,7 @@ namespace LordsLadies.Reputation
         private const float HitRange = 150;                // server-side check of a struck hit
         private const float ReporterRange = 400;           // a kill reporter's body must live near its claim
 
-        private static LordsLadies.Rules.ReputationEngine _engine;
+        private static ReputationEngine _engine;
         private static World _failedWorld;
         private static ZRoutedRpc _failedRpc;
         private static World _world;
@@ -34,14 +35,14 @@ namespace LordsLadies.Reputation
         private static double _sinceHeartbeat;
         private static bool _saveFailedLogged;
 
-        private static LordsLadies.Rules.SafeHavenMap _havens = new LordsLadies.Rules.SafeHavenMap();
+        private static SafeHavenMap _havens = new SafeHavenMap();
         private static readonly Dictionary<long, Online> _online = new Dictionary<long, Online>();
         private static readonly HashSet<long> _dirtyPublic = new HashSet<long>();
         private static readonly List<long> _ids = new List<long>();
         private static readonly List<Online> _gone = new List<Online>();
         private static readonly HashSet<string> _logged = new HashSet<string>();
 
-        internal static LordsLadies.Rules.ReputationEngine Engine { get { return _engine; } }
+        internal static ReputationEngine Engine { get { return _engine; } }
 
         /// <summary>
         /// This is real time since startup, so it does not depend on the game's time scale.
@@ -92,9 +93,9 @@ namespace LordsLadies.Reputation
         /// <summary>
         /// Hours from the config are turned into seconds: 2 hours becomes 7200.
         /// </summary>
-        private static LordsLadies.Rules.ReputationSettings Settings()
+        private static ReputationSettings Settings()
         {
-            return new LordsLadies.Rules.ReputationSettings
+            return new ReputationSettings
             {
                 ShortTermSeconds = LordsConfig.RepShortTermHours.Value * 3600,
                 LongTermSeconds = LordsConfig.RepLongTermHours.Value * 3600,
@@ -118,31 +119,31 @@ namespace LordsLadies.Reputation
             try
             {
                 string worldName = world.m_worldName;
-                LordsLadies.Rules.ReputationSettings settings = Settings();
+                ReputationSettings settings = Settings();
 
                 // SAFE HAVENS: read from the world's own havens file, if it has one
-                _havens = new LordsLadies.Rules.SafeHavenMap();
+                _havens = new SafeHavenMap();
                 string havenPath, havenNote;
                 string havenText = WorldFiles.Read(world, "lordsladies-havens.json", out havenPath, out havenNote);
                 if (havenNote != null) Plugin.Log.LogInfo("[reputation] " + havenNote);
                 if (havenText != null)
                 {
-                    try { _havens = LordsLadies.Rules.SafeHavenMap.Parse(havenText); }
+                    try { _havens = SafeHavenMap.Parse(havenText); }
                     catch (Exception e) { Plugin.Log.LogError("[reputation] " + havenPath + " could not be read: " + e.Message); }
                 }
 
                 // The store is one file per world in the worlds save root, named after the world
                 // with ".lordsladies-reputation.json" added.
-                _storePath = System.IO.Path.Combine(SaveSystem.GetWorldsSaveRootPath(world.m_fileSource),
+                _storePath = Path.Combine(SaveSystem.GetWorldsSaveRootPath(world.m_fileSource),
                     worldName + ".lordsladies-reputation.json");
-                LordsLadies.Rules.StoreLoad load = LordsLadies.Rules.StoreFile.Load(_storePath, worldName);
+                StoreLoad load = StoreFile.Load(_storePath, worldName);
                 foreach (string note in load.Notes) Plugin.Log.LogWarning("[reputation] " + note);
                 _readOnly = load.ReadOnly;
                 if (!_readOnly)
                 {
                     // the mechanism test: this world's own folder, before the first write;
                     // a failure leaves the session read-only
-                    string proof = LordsLadies.Rules.StoreSelfCheck.Run(System.IO.Path.GetDirectoryName(_storePath));
+                    string proof = StoreSelfCheck.Run(Path.GetDirectoryName(_storePath));
                     if (proof != null)
                     {
                         _readOnly = true;
@@ -151,7 +152,7 @@ namespace LordsLadies.Reputation
                     else Plugin.Log.LogInfo("[reputation] self-check: the store's writer, reader and safe swap round-trip");
                 }
 
-                _engine = new LordsLadies.Rules.ReputationEngine(settings, load.Data)
+                _engine = new ReputationEngine(settings, load.Data)
                 {
                     Creatures = ReputationCreatures.Load(),
                     Notice = SendNotice,
@@ -172,7 +173,7 @@ namespace LordsLadies.Reputation
                     + "creature table " + (_engine.Creatures != null ? _engine.Creatures.Creatures.Count + " creature(s)" : "missing")
                     + "; " + string.Format("{0} safe haven(s)", _havens.Count));
                 // A new world gets its file written at once, even with nothing in it yet.
-                if (!_readOnly && !System.IO.File.Exists(_storePath)) Save(true);
+                if (!_readOnly && !File.Exists(_storePath)) Save(true);
             }
             catch (Exception e)
             {
@@ -206,13 +207,13 @@ namespace LordsLadies.Reputation
             if (_engine == null || _readOnly || _storePath == null) return;
             double now = Clock;
             // nothing changed: only a forced save of a file not yet on disk goes ahead
-            if (!_engine.Dirty && (!force || System.IO.File.Exists(_storePath))) return;
+            if (!_engine.Dirty && (!force || File.Exists(_storePath))) return;
             // Unforced saves come at most once every SaveEverySeconds (60 s). A forced save
             // ignores this spacing.
             if (!force && now - _lastSave < SaveEverySeconds) return;
             try
             {
-                LordsLadies.Rules.StoreFile.Save(_storePath, _engine.Data);
+                StoreFile.Save(_storePath, _engine.Data);
                 _engine.Dirty = false;
                 _lastSave = now;
                 _saveFailedLogged = false;
@@ -360,9 +361,9 @@ namespace LordsLadies.Reputation
                 o = new Online { PlayerId = id, Platform = platform, Name = name, PeerUid = peerUid, Z = z, Zdo = zdoId, Female = female, Seen = true };
                 _online[id] = o;
                 _dirtyPublic.Add(id);
-                LordsLadies.Rules.Notoriety notoriety = _engine.NotorietyOf(id, Clock);
+                Notoriety notoriety = _engine.NotorietyOf(id, Clock);
                 Plugin.Log.LogInfo(string.Format("[reputation] {0} is here ({1}): fame {2}, karma {3}, {4}, murders {5}/{6}",
-                    name, record.Key, record.Fame, record.Karma, LordsLadies.Rules.ReputationTitles.Describe(notoriety),
+                    name, record.Key, record.Fame, record.Karma, ReputationTitles.Describe(notoriety),
                     record.Murder.ShortTerm, record.Murder.LongTerm));
                 SendMe(o);
                 SendTable(o);
@@ -396,7 +397,7 @@ namespace LordsLadies.Reputation
             return o.Z != null && o.Z.IsValid() ? o.Z.GetPosition() : Vector3.zero;
         }
 
-        private static LordsLadies.Rules.Vec3 ToVec(Vector3 v) { return new LordsLadies.Rules.Vec3(v.x, v.y, v.z); }
+        private static Vec3 ToVec(Vector3 v) { return new Vec3(v.x, v.y, v.z); }
 
         private static bool Pvp(Online o)
         {
@@ -435,7 +436,7 @@ namespace LordsLadies.Reputation
         private static void PlayerDied(Online o, double now)
         {
             Vector3 at = Position(o);
-            LordsLadies.Rules.DeathResult r = _engine.PlayerDied(o.PlayerId, now);
+            DeathResult r = _engine.PlayerDied(o.PlayerId, now);
             LordsReputation.RaiseDied(o.PlayerId, at);
 
             // every killer the engine names becomes one prompt for the dead player
@@ -501,7 +502,7 @@ namespace LordsLadies.Reputation
 
         private static ReputationWire.PublicEntry EntryOf(Online o, double now)
         {
-            LordsLadies.Rules.PublicState s = _engine.StateOf(o.PlayerId, now);
+            PublicState s = _engine.StateOf(o.PlayerId, now);
             return new ReputationWire.PublicEntry
             {
                 PlayerId = o.PlayerId,
@@ -526,8 +527,8 @@ namespace LordsLadies.Reputation
                 Karma = r.Karma,
                 ShortTerm = r.Murder.ShortTerm,
                 LongTerm = r.Murder.LongTerm,
-                ShortRemaining = (float)LordsLadies.Rules.MurderRules.ShortRemaining(r.Murder, r.PlaySeconds),
-                LongRemaining = (float)LordsLadies.Rules.MurderRules.LongRemaining(r.Murder, r.PlaySeconds),
+                ShortRemaining = (float)MurderRules.ShortRemaining(r.Murder, r.PlaySeconds),
+                LongRemaining = (float)MurderRules.LongRemaining(r.Murder, r.PlaySeconds),
                 CriminalRemaining = (float)_engine.CriminalRemaining(o.PlayerId, t),
                 Notoriety = _engine.NotorietyOf(o.PlayerId, t),
             };
@@ -687,9 +688,9 @@ namespace LordsLadies.Reputation
             }
             if (eligible.Count == 0) return;
 
-            LordsLadies.Rules.Vec3 place = ToVec(at);
+            Vec3 place = ToVec(at);
             double radius = LordsConfig.RepCreditRadius.Value;
-            LordsLadies.Rules.KillRequest request = new LordsLadies.Rules.KillRequest
+            KillRequest request = new KillRequest
             {
                 Prefab = prefab,
                 Level = Math.Max(level, 1),
@@ -702,10 +703,10 @@ namespace LordsLadies.Reputation
                     Online o;
                     // A damager gets credit only while their current position lies within
                     // RepCreditRadius of the kill, using Vec3.Flat.
-                    return _online.TryGetValue(id, out o) && LordsLadies.Rules.Vec3.Flat(ToVec(Position(o)), place) <= radius;
+                    return _online.TryGetValue(id, out o) && Vec3.Flat(ToVec(Position(o)), place) <= radius;
                 },
             };
-            List<LordsLadies.Rules.Credit> credits = _engine.CreatureKilled(request, Clock);
+            List<Credit> credits = _engine.CreatureKilled(request, Clock);
 
             if (Verbose)
             {
@@ -844,7 +845,7 @@ namespace LordsLadies.Reputation
         }
 
         // a crime, witnessed: passed on to whoever listens
-        private static void OnCrime(LordsLadies.Rules.CrimeInfo info)
+        private static void OnCrime(CrimeInfo info)
         {
             if (Verbose) Plugin.Log.LogInfo(string.Format("[reputation] crime: {0} by {1} on {2} at {3:0} {4:0}",
                 info.Kind, info.CriminalName, info.VictimName, info.Position.X, info.Position.Z));
@@ -918,7 +919,7 @@ namespace LordsLadies.Reputation
         {
             public long KillerId;
             public string KillerName;
-            public LordsLadies.Rules.Vec3 Where;
+            public Vec3 Where;
             public double ReadyAt;
         }
 

@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using System.Text;
 
 namespace LordsLadies.Rules
@@ -290,25 +292,25 @@ namespace LordsLadies.Rules
         /// These entries must stay in descending order, because Word returns the first threshold
         /// met. A lower entry placed earlier would shadow every one after it.
         /// </summary>
-        private static readonly System.Collections.Generic.KeyValuePair<double, string>[] Words =
+        private static readonly KeyValuePair<double, string>[] Words =
         {
-            new System.Collections.Generic.KeyValuePair<double, string>(120, "Legendary"),   // >= 120
-            new System.Collections.Generic.KeyValuePair<double, string>(110, "Elder"),       // 110..119
-            new System.Collections.Generic.KeyValuePair<double, string>(100, "Grand Master"),// 100..109
-            new System.Collections.Generic.KeyValuePair<double, string>(90, "Master"),       // 90..99
-            new System.Collections.Generic.KeyValuePair<double, string>(80, "Adept"),        // 80..89
-            new System.Collections.Generic.KeyValuePair<double, string>(70, "Expert"),       // 70..79
-            new System.Collections.Generic.KeyValuePair<double, string>(60, "Journeyman"),   // 60..69
-            new System.Collections.Generic.KeyValuePair<double, string>(50, "Apprentice"),   // 50..59
-            new System.Collections.Generic.KeyValuePair<double, string>(40, "Novice"),       // 40..49
-            new System.Collections.Generic.KeyValuePair<double, string>(30, "Neophyte"),     // 30..39
+            new KeyValuePair<double, string>(120, "Legendary"),   // >= 120
+            new KeyValuePair<double, string>(110, "Elder"),       // 110..119
+            new KeyValuePair<double, string>(100, "Grand Master"),// 100..109
+            new KeyValuePair<double, string>(90, "Master"),       // 90..99
+            new KeyValuePair<double, string>(80, "Adept"),        // 80..89
+            new KeyValuePair<double, string>(70, "Expert"),       // 70..79
+            new KeyValuePair<double, string>(60, "Journeyman"),   // 60..69
+            new KeyValuePair<double, string>(50, "Apprentice"),   // 50..59
+            new KeyValuePair<double, string>(40, "Novice"),       // 40..49
+            new KeyValuePair<double, string>(30, "Neophyte"),     // 30..39
         };
 
         /// <summary>The level stage word for a level, null below NoTitleBelow</summary>
         public static string Word(double level)
         {
             // Levels are fractional: 119.9 gives "Elder" and 29.99 gives null.
-            foreach (System.Collections.Generic.KeyValuePair<double, string> w in Words)
+            foreach (KeyValuePair<double, string> w in Words)
                 if (level >= w.Key) return w.Value;
             // A NaN level fails every comparison and also lands here.
             return null;
@@ -319,12 +321,11 @@ namespace LordsLadies.Rules
         /// a noun, and any repeat of a skill after its first, are left out.
         /// An empty spec is an empty list.
         /// </summary>
-        public static System.Collections.Generic.List<System.Collections.Generic.KeyValuePair<string, string>> ParseNouns(string spec)
+        public static List<KeyValuePair<string, string>> ParseNouns(string spec)
         {
-            System.Collections.Generic.List<System.Collections.Generic.KeyValuePair<string, string>> list =
-                new System.Collections.Generic.List<System.Collections.Generic.KeyValuePair<string, string>>();
+            List<KeyValuePair<string, string>> list = new List<KeyValuePair<string, string>>();
             if (string.IsNullOrEmpty(spec)) return list;
-            System.Collections.Generic.HashSet<string> seen = new System.Collections.Generic.HashSet<string>(System.StringComparer.Ordinal);
+            HashSet<string> seen = new HashSet<string>(StringComparer.Ordinal);
             // Entries are split on commas, so a noun cannot contain one. Only the first '='
             // splits, so "A=B=C" gives the noun "B=C".
             foreach (string part in spec.Split(','))
@@ -336,7 +337,7 @@ namespace LordsLadies.Rules
                 // Duplicates are detected ordinally, so "Swords" and "swords" are both kept. The
                 // skill is trimmed but, unlike the noun, not cleaned.
                 if (skill.Length == 0 || noun.Length == 0 || !seen.Add(skill)) continue;
-                list.Add(new System.Collections.Generic.KeyValuePair<string, string>(skill, noun));
+                list.Add(new KeyValuePair<string, string>(skill, noun));
             }
             return list;
         }
@@ -347,8 +348,8 @@ namespace LordsLadies.Rules
         /// greater level - so ties keep the earlier skill of the list.
         /// nouns[i] and levels[i] are the same skill.
         /// </summary>
-        public static string Pick(System.Collections.Generic.IList<System.Collections.Generic.KeyValuePair<string, string>> nouns,
-            System.Collections.Generic.IList<double> levels)
+        public static string Pick(IList<KeyValuePair<string, string>> nouns,
+            IList<double> levels)
         {
             int best = -1;
             double bestLevel = 0;
@@ -371,20 +372,19 @@ namespace LordsLadies.Rules
         /// can choose which one appears under their name. nouns[i] and
         /// levels[i] are the same skill.
         /// </summary>
-        public static System.Collections.Generic.List<System.Collections.Generic.KeyValuePair<string, string>> Earned(
-            System.Collections.Generic.IList<System.Collections.Generic.KeyValuePair<string, string>> nouns,
-            System.Collections.Generic.IList<double> levels)
+        public static List<KeyValuePair<string, string>> Earned(
+            IList<KeyValuePair<string, string>> nouns,
+            IList<double> levels)
         {
             int n = Math.Min(nouns.Count, levels.Count);
-            System.Collections.Generic.List<int> order = new System.Collections.Generic.List<int>(n);
+            List<int> order = new List<int>(n);
             for (int i = 0; i < n; i++)
                 if (levels[i] >= NoTitleBelow) order.Add(i);
             // OrderByDescending is a stable sort, so ties keep list order, matching Pick's choice.
-            order = System.Linq.Enumerable.ToList(System.Linq.Enumerable.OrderByDescending(order, i => levels[i]));
-            System.Collections.Generic.List<System.Collections.Generic.KeyValuePair<string, string>> list =
-                new System.Collections.Generic.List<System.Collections.Generic.KeyValuePair<string, string>>(order.Count);
+            order = order.OrderByDescending(i => levels[i]).ToList();
+            List<KeyValuePair<string, string>> list = new List<KeyValuePair<string, string>>(order.Count);
             foreach (int i in order)
-                list.Add(new System.Collections.Generic.KeyValuePair<string, string>(nouns[i].Key, Title(Word(levels[i]), nouns[i].Value)));
+                list.Add(new KeyValuePair<string, string>(nouns[i].Key, Title(Word(levels[i]), nouns[i].Value)));
             return list;
         }
 
@@ -393,8 +393,8 @@ namespace LordsLadies.Rules
         /// still qualifies; otherwise the strongest earned title. An empty
         /// skill name chooses the automatic one.
         /// </summary>
-        public static string PickChosen(System.Collections.Generic.IList<System.Collections.Generic.KeyValuePair<string, string>> nouns,
-            System.Collections.Generic.IList<double> levels, string chosenSkill)
+        public static string PickChosen(IList<KeyValuePair<string, string>> nouns,
+            IList<double> levels, string chosenSkill)
         {
             if (!string.IsNullOrEmpty(chosenSkill))
             {
@@ -433,7 +433,7 @@ namespace LordsLadies.Rules
         public static string Clean(string text)
         {
             if (string.IsNullOrEmpty(text)) return "";
-            System.Text.StringBuilder sb = new System.Text.StringBuilder(text.Length);
+            StringBuilder sb = new StringBuilder(text.Length);
             foreach (char ch in text)
             {
                 if (ch == '<' || ch == '>' || ch == '$' || ch == '\r' || ch == '\n') continue;

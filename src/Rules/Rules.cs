@@ -1,5 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Text;
 
 namespace LordsLadies.Rules
 {
@@ -29,8 +32,8 @@ namespace LordsLadies.Rules
             StoreLoad res = new StoreLoad();
             res.Data.World = world ?? "";
 
-            bool onFile = System.IO.File.Exists(path);
-            bool onBackup = System.IO.File.Exists(path + ".bak");
+            bool onFile = File.Exists(path);
+            bool onBackup = File.Exists(path + ".bak");
             // With neither file present this is a first run: an empty store that may be saved.
             if (!onFile && !onBackup) return res;
 
@@ -59,17 +62,17 @@ namespace LordsLadies.Rules
                 // The UTC stamp is taken to the millisecond, so repeated failures do not collide.
                 // Invariant culture keeps the digits and calendar independent of the machine's
                 // locale.
-                string corrupt = path + ".corrupt-" + DateTime.UtcNow.ToString("yyyyMMdd-HHmmssfff", System.Globalization.CultureInfo.InvariantCulture);
+                string corrupt = path + ".corrupt-" + DateTime.UtcNow.ToString("yyyyMMdd-HHmmssfff", CultureInfo.InvariantCulture);
                 // If the damaged file cannot be moved it is still at this path, and a later save
                 // would swap it into the backup slot. So the store turns read-only and nothing is
                 // saved.
-                try { System.IO.File.Move(path, corrupt); res.Notes.Add("the store " + path + " could not be read (" + problem + "); it was moved to " + corrupt); }
+                try { File.Move(path, corrupt); res.Notes.Add("the store " + path + " could not be read (" + problem + "); it was moved to " + corrupt); }
                 catch (Exception ex) { res.ReadOnly = true; res.Notes.Add("the store " + path + " could not be read (" + problem + ") and could not be moved aside (" + ex.Message + "); nothing will be saved"); return res; }
             }
 
             // The backup is reached both when there was no live file and when the live file was
             // unreadable and has been moved aside.
-            if (System.IO.File.Exists(path + ".bak"))
+            if (File.Exists(path + ".bak"))
             {
                 StoreData direct = new StoreData();
                 string problem2;
@@ -105,7 +108,7 @@ namespace LordsLadies.Rules
             {
                 // Parse fully before touching the target, so a throw midway leaves the target as
                 // it was.
-                StoreData parsed = StoreJson.Read(System.IO.File.ReadAllText(file, System.Text.Encoding.UTF8));
+                StoreData parsed = StoreJson.Read(File.ReadAllText(file, Encoding.UTF8));
                 into.World = parsed.World;
                 // Clear first, so characters from any earlier content cannot survive into the
                 // result.
@@ -123,30 +126,30 @@ namespace LordsLadies.Rules
         public static void Save(string path, StoreData data)
         {
             // The timestamp uses the round-trip "o" format, which is independent of culture.
-            string content = StoreJson.Write(data, DateTime.UtcNow.ToString("o", System.Globalization.CultureInfo.InvariantCulture));
-            string folder = System.IO.Path.GetDirectoryName(path);
+            string content = StoreJson.Write(data, DateTime.UtcNow.ToString("o", CultureInfo.InvariantCulture));
+            string folder = Path.GetDirectoryName(path);
             // A bare file name has no folder part, so nothing is created.
-            if (!string.IsNullOrEmpty(folder)) System.IO.Directory.CreateDirectory(folder);
+            if (!string.IsNullOrEmpty(folder)) Directory.CreateDirectory(folder);
 
             // The temporary file sits next to the target, on the same volume, which File.Replace
             // and Move need.
             string tmp = path + ".tmp";
             // FileMode.Create truncates any temporary file left over from an interrupted save.
-            using (System.IO.FileStream fs = new System.IO.FileStream(tmp, System.IO.FileMode.Create, System.IO.FileAccess.Write, System.IO.FileShare.None))
+            using (FileStream fs = new FileStream(tmp, FileMode.Create, FileAccess.Write, FileShare.None))
             {
                 // UTF8Encoding(false) writes no byte-order mark.
-                byte[] bytes = new System.Text.UTF8Encoding(false).GetBytes(content);
+                byte[] bytes = new UTF8Encoding(false).GetBytes(content);
                 fs.Write(bytes, 0, bytes.Length);
                 fs.Flush();
             }
 
             // The first save has nothing to replace, so no backup exists yet.
-            if (!System.IO.File.Exists(path)) { System.IO.File.Move(tmp, path); return; }
+            if (!File.Exists(path)) { File.Move(tmp, path); return; }
             // If Replace fails, the fallback copies the backup before it deletes the live file. At
             // every moment either the live file or the backup holds the previous data, and Load
             // falls back to the backup.
-            try { System.IO.File.Replace(tmp, path, path + ".bak"); }
-            catch (Exception) { System.IO.File.Copy(path, path + ".bak", true); System.IO.File.Delete(path); System.IO.File.Move(tmp, path); }
+            try { File.Replace(tmp, path, path + ".bak"); }
+            catch (Exception) { File.Copy(path, path + ".bak", true); File.Delete(path); File.Move(tmp, path); }
         }
     }
 
@@ -165,7 +168,7 @@ namespace LordsLadies.Rules
         public static string Run(string folder)
         {
             // The check uses its own file name, so it never touches a world's store.
-            string file = System.IO.Path.Combine(folder, "lordsladies-reputation.selfcheck.json");
+            string file = Path.Combine(folder, "lordsladies-reputation.selfcheck.json");
             try
             {
                 StoreData data = new StoreData();
@@ -224,7 +227,7 @@ namespace LordsLadies.Rules
                     return "a murder count or clock did not round-trip";
                 // Fame 5 exists only in the second save. The first save now lives in the backup.
                 if (back.Data.Characters["Xbox_1:2"].Fame != 5) return "the second save was not the one that was read back";
-                if (!System.IO.File.Exists(file + ".bak")) return "the swap left no backup";
+                if (!File.Exists(file + ".bak")) return "the swap left no backup";
                 return null;
             }
             catch (Exception ex) { return "the check threw: " + ex.Message; }
@@ -234,7 +237,7 @@ namespace LordsLadies.Rules
                 // the check's own answer.
                 foreach (string f in new[] { file, file + ".bak", file + ".tmp" })
                 {
-                    try { if (System.IO.File.Exists(f)) System.IO.File.Delete(f); }
+                    try { if (File.Exists(f)) File.Delete(f); }
                     catch (Exception) { }
                 }
             }

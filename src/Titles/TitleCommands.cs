@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Globalization;
 using System.Text.RegularExpressions;
 using LordsLadies.Rules;
@@ -40,7 +41,7 @@ namespace LordsLadies.Titles
                     "Choose the title you wear (Lords & Ladies): title help",
                     args => Run(args.ArgsAll ?? "", text => args.Context.AddString(text)),
                     false, false, false, false, false, false,
-                    () => new System.Collections.Generic.List<string> { "auto", "hide", "show", "style", "help" },
+                    () => new List<string> { "auto", "hide", "show", "style", "help" },
                     false, false, false);
             }
             catch (Exception e)
@@ -164,8 +165,8 @@ namespace LordsLadies.Titles
             {
                 // Exact first, so typing the skill name picks that skill even when
                 // another earned title also contains the word.
-                var exact = new System.Collections.Generic.List<int>();
-                var partial = new System.Collections.Generic.List<int>();
+                var exact = new List<int>();
+                var partial = new List<int>();
                 for (int i = 0; i < earned.Count; i++)
                 {
                     if (string.Equals(earned[i].Skill, spec, StringComparison.OrdinalIgnoreCase)
@@ -179,7 +180,7 @@ namespace LordsLadies.Titles
                     index = hits[0];
                 else if (hits.Count > 1)
                 {
-                    var names = new System.Collections.Generic.List<string>();
+                    var names = new List<string>();
                     foreach (int i in hits) names.Add($"{i + 1}. {earned[i].Title} ({earned[i].Skill})");
                     say("\"" + spec + "\" matches more than one title: " + string.Join(", ", names) + ". Use its number.");
                     return;
@@ -307,7 +308,7 @@ namespace LordsLadies.Titles
             return WornIsAutomatic(earned) ? "automatic (" + earned[index].Title + ")" : earned[index].Title;
         }
 
-        private static int WornIndex(System.Collections.Generic.List<TitleChoice.EarnedTitle> earned)
+        private static int WornIndex(List<TitleChoice.EarnedTitle> earned)
         {
             string chosen = TitleChoice.ChosenSkill;
             int chosenIndex = chosen.Length > 0
@@ -316,7 +317,7 @@ namespace LordsLadies.Titles
             return chosenIndex >= 0 ? chosenIndex : (earned.Count > 0 ? 0 : -1);
         }
 
-        private static bool WornIsAutomatic(System.Collections.Generic.List<TitleChoice.EarnedTitle> earned)
+        private static bool WornIsAutomatic(List<TitleChoice.EarnedTitle> earned)
         {
             string chosen = TitleChoice.ChosenSkill;
             return chosen.Length == 0
