@@ -53,14 +53,7 @@ internal static class LordsConfig
             "turn, then automatic again. The choice is saved in the character.");
         // Skills are matched by their English name, and a name may contain a space ("Dual
         // Swords"). Two skills may share a noun: Pickaxes and Mining both give Miner.
-        SkillNounList = cfg.Bind(TitlesSection, "Skill Nouns",
-            "Swords=Swordsman,Knives=Fencer,Clubs=Macefighter,Axes=Axeman,Spears=Spearman,Polearms=Halberdier," +
-            "Blocking=Defender,Bows=Archer,Crossbows=Crossbowman,Unarmed=Wrestler,Dodge=Dodger,Sneak=Rogue," +
-            "ElementalMagic=Mage,BloodMagic=Necromancer,Pickaxes=Miner,WoodCutting=Lumberjack,Fishing=Fisherman," +
-            "Cooking=Cook,Farming=Farmer,Crafting=Crafter,Blacksmithing=Blacksmith,Building=Carpenter," +
-            "Exploration=Explorer,Foraging=Forager,Jewelcrafting=Jeweler,Lumberjacking=Lumberjack,Mining=Miner," +
-            "Ranching=Rancher,Sailing=Sailor,Dual Swords=Dual Swordsman,Dual Clubs=Dual Macefighter," +
-            "Dual Knives=Dual Fencer,Dual Axes=Dual Axeman,Dual Offhand=Offhand Fighter",
+        SkillNounList = cfg.Bind(TitlesSection, "Skill Nouns", SkillTitles.DefaultNouns,
             "Skill=Noun pairs, comma separated. The skill is its English name: a Valheim skill " +
             "(Swords, Pickaxes, ...) or a Smoothbrain skill (Blacksmithing, Mining, ...). " +
             "The noun is the profession in the title; the level word (Neophyte ... Grand Master) " +

@@ -11,9 +11,6 @@ namespace LordsLadies.Reputation
     // runs on the host; a client forwards it there.
     internal static class ReputationCommands
     {
-        /// <summary>
-        /// The default case repeats this text, so the two must be kept in step.
-        /// </summary>
         private const string Help = "llrep help | list | status [player] | fame <player> <0-15000> | karma <player> <-15000-15000> | counts <player> <short> <long> | award fame|karma <player> <amount> | criminal <player> [seconds] | pardon <player> | save | unlock. A player is: me, #<player id>, or a name (the part of a name that is unique). Fame and karma set outright; award applies the rules.";
 
         internal static void Register()
@@ -193,7 +190,7 @@ namespace LordsLadies.Reputation
                         break;
 
                     default:
-                        reply("Unknown subcommand. llrep help | list | status [player] | fame <player> <0-15000> | karma <player> <-15000-15000> | counts <player> <short> <long> | award fame|karma <player> <amount> | criminal <player> [seconds] | pardon <player> | save | unlock. A player is: me, #<player id>, or a name (the part of a name that is unique). Fame and karma set outright; award applies the rules.");
+                        reply("Unknown subcommand. " + Help);
                         break;
                 }
             }

@@ -173,13 +173,13 @@ namespace LordsLadies.Rules
             // Entering red is told first, and leaving red wins over grey, so red to grey reads as
             // "no longer known as a murderer".
             if (now3 == Notoriety.Red)
-                Say(id, "You are now known as a murderer. Your name burns red.");
+                Say(id, ReputationText.BecameMurderer);
             else if (before == Notoriety.Red)
-                Say(id, "You are no longer known as a murderer.");
+                Say(id, ReputationText.NoLongerMurderer);
             else if (now3 == Notoriety.Grey)
-                Say(id, "You struck an innocent. For a while your name is grey, and the guards will not protect you.");
+                Say(id, ReputationText.BecameCriminal);
             else
-                Say(id, "Your name is clear again.");
+                Say(id, ReputationText.NoLongerCriminal);
             Changed?.Invoke(id);
             return true;
         }
@@ -347,7 +347,7 @@ namespace LordsLadies.Rules
             // had before, and the change shown is the difference.
             var karma = ReputationRules.SetKarma(ref krec.Karma, MurderRules.ReportKarma(krec.Murder, Settings));
             Dirty = true;
-            Say(killer, Both("You have been named a murderer by one of your victims.",
+            Say(killer, Both(ReputationText.Reported,
                              ReputationText.KarmaChange(karma)));
             if (!RefreshNotoriety(killer, now)) Changed?.Invoke(killer);
             Crime?.Invoke(new CrimeInfo

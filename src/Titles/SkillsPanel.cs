@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using HarmonyLib;
+using LordsLadies.Rules;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
@@ -191,7 +192,7 @@ internal static class SkillsPanel
     {
         if (earned.Count == 0) return -1;
         // A skill below level 30 offers no title, whatever the earned list holds.
-        if (LevelOf(skills, type) < 30d) return -1;
+        if (LevelOf(skills, type) < SkillTitles.NoTitleBelow) return -1;
         for (int i = 0; i < earned.Count; i++)
             if (Matches(earned[i].Skill, type)) return i;
         return -1;

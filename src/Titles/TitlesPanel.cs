@@ -348,7 +348,7 @@ namespace LordsLadies.Titles
                 string word = TitleChoice.PrefixWith((RepStyle)i) ?? "";
 
                 // "Hidden" with nothing to show is left bare rather than marked "(nothing)".
-                options.Add(i == 3 && word.Length == 0
+                options.Add(i == (int)RepStyle.Hidden && word.Length == 0
                     ? StyleNames[i]
                     : StyleNames[i] + " — " + (word.Length > 0 ? word : "(nothing)"));
             }
