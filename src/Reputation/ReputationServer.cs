@@ -358,7 +358,7 @@ namespace LordsLadies.Reputation
             if (!_online.TryGetValue(id, out o))
             {
                 CharacterRecord record = _engine.Join(platform, id, name, UtcNow());
-                o = new Online { PlayerId = id, Platform = platform, Name = name, PeerUid = peerUid, Z = z, Zdo = zdoId, Female = female, Seen = true };
+                o = new Online { PlayerId = id, Platform = platform, Name = name, PeerUid = peerUid, Z = z, ZdoId = zdoId, Female = female, Seen = true };
                 _online[id] = o;
                 _dirtyPublic.Add(id);
                 Notoriety notoriety = _engine.NotorietyOf(id, Clock);
@@ -374,7 +374,7 @@ namespace LordsLadies.Reputation
             // replaced each pass.
             o.PeerUid = peerUid;                             // the same character on a new connection
             o.Z = z;
-            o.Zdo = zdoId;
+            o.ZdoId = zdoId;
             if (o.Name != name)
             {
                 o.Name = name;
@@ -417,7 +417,7 @@ namespace LordsLadies.Reputation
             {
                 // DeadHandled holds the ZDOID whose death was already counted. A body lying dead
                 // for many steps counts once, and coming back alive below clears it to None.
-                if (o.DeadHandled != o.Zdo) { o.DeadHandled = o.Zdo; PlayerDied(o, now); }
+                if (o.DeadHandled != o.ZdoId) { o.DeadHandled = o.ZdoId; PlayerDied(o, now); }
                 return;
             }
             o.DeadHandled = ZDOID.None;
@@ -812,9 +812,7 @@ namespace LordsLadies.Reputation
             try
             {
                 if (_engine == null) return;
-                ZNetPeer originPeer;
-                bool local;
-                originPeer = RpcGuard.Origin(sender, out local);
+                ZNetPeer originPeer = RpcGuard.Origin(sender, out bool local);
                 // Anything that is neither local nor from a known peer gets no reply at all.
                 if (!local && originPeer == null) return;
                 Online o = Resolve(sender);
@@ -863,7 +861,7 @@ namespace LordsLadies.Reputation
             peer = 0;
             Online o;
             if (_engine == null || !_online.TryGetValue(playerId, out o) || o.Z == null || !o.Z.IsValid()) return false;
-            character = o.Zdo;
+            character = o.ZdoId;
             position = Position(o);
             // Same host fallback as SendTo: PeerUid 0 means this process's own uid.
             peer = o.PeerUid != 0 ? o.PeerUid : ZNet.GetUID();
@@ -943,7 +941,7 @@ namespace LordsLadies.Reputation
             public bool Seen;
             public string Platform = "";
             public string Name = "";
-            public ZDOID Zdo = ZDOID.None;
+            public ZDOID ZdoId = ZDOID.None;
             public ZDOID DeadHandled = ZDOID.None;
             public readonly Queue<Prompt> Prompts = new Queue<Prompt>();
             /// <summary>

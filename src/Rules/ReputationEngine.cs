@@ -165,18 +165,18 @@ namespace LordsLadies.Rules
         // True when the notoriety changed; Changed has then been raised for it.
         bool RefreshNotoriety(long id, double now)
         {
-            var now3 = NotorietyOf(id, now);
+            var after = NotorietyOf(id, now);
             // A player never announced is taken as Clear.
             var before = _shown.TryGetValue(id, out var b) ? b : Notoriety.Clear;
-            if (now3 == before) return false;
-            _shown[id] = now3;
+            if (after == before) return false;
+            _shown[id] = after;
             // Entering red is told first, and leaving red wins over grey, so red to grey reads as
             // "no longer known as a murderer".
-            if (now3 == Notoriety.Red)
+            if (after == Notoriety.Red)
                 Say(id, ReputationText.BecameMurderer);
             else if (before == Notoriety.Red)
                 Say(id, ReputationText.NoLongerMurderer);
-            else if (now3 == Notoriety.Grey)
+            else if (after == Notoriety.Grey)
                 Say(id, ReputationText.BecameCriminal);
             else
                 Say(id, ReputationText.NoLongerCriminal);
@@ -306,14 +306,14 @@ namespace LordsLadies.Rules
             if (fame > 0)
             {
                 // Each recent combatant gets the full amount; it is not split among them.
-                foreach (var joint in Book.RecentCombatants(victim, now, Settings.FameWindowSeconds))
+                foreach (var combatant in Book.RecentCombatants(victim, now, Settings.FameWindowSeconds))
                 {
-                    if (!_byId.TryGetValue(joint, out var rec) || !AllowAward(joint, now)) continue;
+                    if (!_byId.TryGetValue(combatant, out var rec) || !AllowAward(combatant, now)) continue;
                     var applied = ReputationRules.AwardFame(ref rec.Fame, fame);
                     Dirty = true;
-                    result.FameAwards.Add(new Credit { PlayerId = joint, FameShare = fame, FameApplied = applied });
-                    Say(joint, ReputationText.FameChange(applied));
-                    if (applied != 0) Changed?.Invoke(joint);
+                    result.FameAwards.Add(new Credit { PlayerId = combatant, FameShare = fame, FameApplied = applied });
+                    Say(combatant, ReputationText.FameChange(applied));
+                    if (applied != 0) Changed?.Invoke(combatant);
                 }
             }
             result.Killers = Book.TakeReportable(victim, now, Settings, Ledger);

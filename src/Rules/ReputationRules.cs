@@ -151,9 +151,9 @@ namespace LordsLadies.Rules
                 var party = new HashSet<long> { damager };
                 if (partyOf != null)
                 {
-                    var members2 = partyOf(damager);
-                    if (members2 != null)
-                        foreach (var player in members2)
+                    var partyMembers = partyOf(damager);
+                    if (partyMembers != null)
+                        foreach (var player in partyMembers)
                             if (player != 0 && (eligible == null || eligible(player)) && party.Add(player))
                                 members.Add(player);
                 }

@@ -75,10 +75,10 @@ namespace LordsLadies.Rules
             if (File.Exists(path + ".bak"))
             {
                 StoreData direct = new StoreData();
-                string problem2;
-                bool wasNewer2;
+                string problem;
+                bool wasNewer;
                 direct.World = world ?? "";
-                if (TryRead(path + ".bak", direct, out problem2, out wasNewer2))
+                if (TryRead(path + ".bak", direct, out problem, out wasNewer))
                 {
                     res.Data = direct;
                     // The store stays writable. The live file is gone at this point, so the next
@@ -86,7 +86,7 @@ namespace LordsLadies.Rules
                     res.Notes.Add("the store was restored from " + path + ".bak");
                     return res;
                 }
-                res.Notes.Add("the backup " + path + ".bak could not be read either (" + problem2 + ")");
+                res.Notes.Add("the backup " + path + ".bak could not be read either (" + problem + ")");
             }
 
             // The admin recovers the file; the save from this session must not
@@ -176,27 +176,27 @@ namespace LordsLadies.Rules
 
                 // The sample carries an id past 2^53 - the place a short number
                 // route would rewrite it - and fractional clocks.
-                CharacterRecord key = new CharacterRecord();
+                CharacterRecord first = new CharacterRecord();
                 // 2^53 + 1 = 9007199254740993 is the smallest positive integer a double cannot
                 // hold. Routed through a double, it comes back as 9007199254740992.
-                key.Key = "Steam_76561198000000000:9007199254740993";
-                key.PlayerId = 9007199254740993L;   // 2^53 + 1
+                first.Key = "Steam_76561198000000000:9007199254740993";
+                first.PlayerId = 9007199254740993L;   // 2^53 + 1
                 // A non-ASCII letter and embedded quotes exercise the string escaping.
-                key.Name = "Sj\u00f6rn \"the Test\"";
-                key.FirstSeenUtc = "2026-10-06T10:00:00.0000000Z";
-                key.LastSeenUtc = "2026-10-06T11:30:00.0000000Z";
-                key.Fame = 14999;
-                key.Karma = -14999;
+                first.Name = "Sj\u00f6rn \"the Test\"";
+                first.FirstSeenUtc = "2026-10-06T10:00:00.0000000Z";
+                first.LastSeenUtc = "2026-10-06T11:30:00.0000000Z";
+                first.Fame = 14999;
+                first.Karma = -14999;
                 // 987654.321 has no exact binary form, so it tests shortest round-trip formatting.
                 // The .125 and .5 below are exact.
-                key.PlaySeconds = 987654.321;
-                key.LastMurderUtc = "2026-10-06T10:59:00.0000000Z";
-                key.Murder.ShortTerm = 3;
-                key.Murder.LongTerm = 7;
-                key.Murder.ShortElapse = 1234567.125;
-                key.Murder.LongElapse = 7654321.5;
-                key.CreatureKills = 123456;
-                data.Characters[key.Key] = key;
+                first.PlaySeconds = 987654.321;
+                first.LastMurderUtc = "2026-10-06T10:59:00.0000000Z";
+                first.Murder.ShortTerm = 3;
+                first.Murder.LongTerm = 7;
+                first.Murder.ShortElapse = 1234567.125;
+                first.Murder.LongElapse = 7654321.5;
+                first.CreatureKills = 123456;
+                data.Characters[first.Key] = first;
 
                 CharacterRecord second = new CharacterRecord();
                 second.Key = "Xbox_1:2";
@@ -218,12 +218,12 @@ namespace LordsLadies.Rules
                     return "the sample did not load cleanly: " + string.Join("; ", back.Notes);
                 if (back.Data.Characters.Count != 2) return "the sample has " + back.Data.Characters.Count + " characters, expected 2";
 
-                CharacterRecord chain = back.Data.Characters[key.Key];
-                if (chain.PlayerId != key.PlayerId || chain.Name != key.Name || chain.FirstSeenUtc != key.FirstSeenUtc || chain.LastSeenUtc != key.LastSeenUtc || chain.LastMurderUtc != key.LastMurderUtc)
+                CharacterRecord readBack = back.Data.Characters[first.Key];
+                if (readBack.PlayerId != first.PlayerId || readBack.Name != first.Name || readBack.FirstSeenUtc != first.FirstSeenUtc || readBack.LastSeenUtc != first.LastSeenUtc || readBack.LastMurderUtc != first.LastMurderUtc)
                     return "a name, id or time did not round-trip";
-                if (chain.Fame != key.Fame || chain.Karma != key.Karma || chain.CreatureKills != key.CreatureKills || chain.PlaySeconds != key.PlaySeconds)
+                if (readBack.Fame != first.Fame || readBack.Karma != first.Karma || readBack.CreatureKills != first.CreatureKills || readBack.PlaySeconds != first.PlaySeconds)
                     return "a number did not round-trip";
-                if (chain.Murder.ShortTerm != 3 || chain.Murder.LongTerm != 7 || chain.Murder.ShortElapse != key.Murder.ShortElapse || chain.Murder.LongElapse != key.Murder.LongElapse)
+                if (readBack.Murder.ShortTerm != 3 || readBack.Murder.LongTerm != 7 || readBack.Murder.ShortElapse != first.Murder.ShortElapse || readBack.Murder.LongElapse != first.Murder.LongElapse)
                     return "a murder count or clock did not round-trip";
                 // Fame 5 exists only in the second save. The first save now lives in the backup.
                 if (back.Data.Characters["Xbox_1:2"].Fame != 5) return "the second save was not the one that was read back";

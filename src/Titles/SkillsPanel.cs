@@ -39,11 +39,11 @@ internal static class SkillsPanel
         {
             if (sk?.m_info == null) continue;
             // Builds the game's localization key, so SkillType.Swords looks up "$skill_swords".
-            var disp = Localization.instance.Localize("$skill_" + sk.m_info.m_skill.ToString().ToLower());
+            var displayName = Localization.instance.Localize("$skill_" + sk.m_info.m_skill.ToString().ToLower());
             // A name seen twice is marked ambiguous; the first entry stays, but the match below
             // skips names in this set.
-            if (byName.ContainsKey(disp)) { collided.Add(disp); continue; }
-            byName.Add(disp, sk);
+            if (byName.ContainsKey(displayName)) { collided.Add(displayName); continue; }
+            byName.Add(displayName, sk);
         }
 
         for (int i = 0; i < dialog.m_elements.Count; i++)
@@ -62,8 +62,8 @@ internal static class SkillsPanel
             if (!row.Bind(dialog)) continue;
 
             var skill = list[i];
-            if (row.Name != null && byName.TryGetValue(row.Name.text, out var byname) && !collided.Contains(row.Name.text))
-                skill = byname;
+            if (row.Name != null && byName.TryGetValue(row.Name.text, out var named) && !collided.Contains(row.Name.text))
+                skill = named;
             if (skill?.m_info != null)
                 row.Capture(skill.m_info.m_skill);
         }

@@ -71,11 +71,11 @@ namespace LordsLadies.Titles
 
             // The close button's sprite, when there is one, is handed to the dropdowns as their
             // blocker.
-            Transform frame = area.parent.Find("Closebutton");
-            if (frame != null)
+            Transform closeButton = area.parent.Find("Closebutton");
+            if (closeButton != null)
             {
-                Image frameImage = frame.GetComponent<Image>();
-                if (frameImage != null) blocker = frameImage.sprite;
+                Image closeImage = closeButton.GetComponent<Image>();
+                if (closeImage != null) blocker = closeImage.sprite;
             }
 
             TMP_Text body = dialog.m_textArea;
