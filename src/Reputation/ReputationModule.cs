@@ -2,10 +2,11 @@ using System;
 
 namespace LordsLadies.Reputation
 {
-    /// All of it: the score sheet in the world's NAVE, the kill awards from
-    /// creature-reputation.json, the Notoriety of deeds done, murder costing the murderer's name,
-    /// the header over every head, the data block on the map card, the Fame/Karma trigger tokens,
-    /// and the commands (llrep, sins).
+    /// <summary>
+    /// Fame, karma and notoriety: registers the commands (llrep, sins) and ticks the client and
+    /// server sides - the store beside each world, the kill awards from creature-reputation.json,
+    /// the murder counts and the plates.
+    /// </summary>
     internal static class ReputationModule
     {
         /// <summary>

@@ -10,7 +10,7 @@ namespace LordsLadies.Reputation
     // The bookkeeping belongs to the server, and the kill credit to the one client
     // that can see the body.
     //
-    // This class owns the SESSION: the engine, the on-line table, the store, the
+    // This class owns the session: the engine, the on-line table, the store, the
     // per-player prompts and the registered RPCs.
     internal static class ReputationServer
     {
@@ -121,7 +121,7 @@ namespace LordsLadies.Reputation
                 string worldName = world.m_worldName;
                 ReputationSettings settings = Settings();
 
-                // SAFE HAVENS: read from the world's own havens file, if it has one
+                // The safe havens are read from the world's own havens file, if it has one.
                 _havens = new SafeHavenMap();
                 string havenPath, havenNote;
                 string havenText = WorldFiles.Read(world, "lordsladies-havens.json", out havenPath, out havenNote);
@@ -141,8 +141,8 @@ namespace LordsLadies.Reputation
                 _readOnly = load.ReadOnly;
                 if (!_readOnly)
                 {
-                    // the mechanism test: this world's own folder, before the first write;
-                    // a failure leaves the session read-only
+                    // The store's self-check runs in this world's own folder before the first
+                    // write; a failure leaves the session read-only.
                     string proof = StoreSelfCheck.Run(Path.GetDirectoryName(_storePath));
                     if (proof != null)
                     {
@@ -411,7 +411,7 @@ namespace LordsLadies.Reputation
             ZDO z = o.Z;
             if (z == null || !z.IsValid()) return;
 
-            // DEATH is read straight off the character ZDO. DeadHandled is what stops a
+            // Death is read straight off the character ZDO. DeadHandled is what stops a
             // lying corpse becoming a death each tick; coming back alive releases it.
             if (z.GetBool(ZDOVars.s_dead, false))
             {
@@ -422,7 +422,7 @@ namespace LordsLadies.Reputation
             }
             o.DeadHandled = ZDOID.None;
 
-            // FULL HEALTH is told to the engine once, on the transition
+            // Full health is told to the engine once, on the transition
             float maxHealth = z.GetFloat(ZDOVars.s_maxHealth, 0);
             // This counts as full within half a point of maximum: with a maximum of 100, a health
             // of 99.6 is full. A maximum of 0 is read as "not known", never as full.

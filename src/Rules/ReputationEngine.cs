@@ -4,14 +4,13 @@ using System.Globalization;
 
 namespace LordsLadies.Rules
 {
-    /// The whole reputation model in one place and runnable without the game. Every errand calls
-    /// here: the C# events -> KillRequest / PlayerHit / PlayerDied / Report, the mod's operator
-    /// commands -> Award* / Set* / Describe, and the once-per-second clock -> Tick.
+    /// The whole reputation model in one place and runnable without the game. Everything calls
+    /// here: the game's events -> CreatureKilled / PlayerHit / PlayerDied / Report, the mod's operator
+    /// commands -> Award* / Set* / Describe, and the server's step -> Tick.
     ///
-    /// `now` is game worldtime in seconds, the way the rule book measures murder decay and
-    /// aggression.
+    /// `now` is the server's clock in seconds; murder counts age with play time instead.
     ///
-    /// One thread, no locks (docs/design.md section 9): the connection layer queues packets and
+    /// One thread, no locks: the connection layer queues packets and
     /// the main thread applies them before calling in. Every reaction goes through the
     /// Notice/Changed/Crime callbacks, which by the time they run are plain data; the mod's
     /// outbox turns them into packets.
@@ -26,7 +25,7 @@ namespace LordsLadies.Rules
         /// </summary>
         readonly Dictionary<long, CharacterRecord> _byId = new Dictionary<long, CharacterRecord>();
         /// <summary>
-        /// Criminal clocks are game worldtime end points held in memory only; StoreJson writes none
+        /// Criminal clocks are end points on that clock, held in memory only; StoreJson writes none
         /// of them, so changing one never sets Dirty.
         /// </summary>
         readonly Dictionary<long, double> _criminalUntil = new Dictionary<long, double>();
@@ -36,7 +35,7 @@ namespace LordsLadies.Rules
         /// </summary>
         readonly Dictionary<long, Notoriety> _shown = new Dictionary<long, Notoriety>();
         /// <summary>
-        /// Game worldtime stamps of the awards each player received inside the last 60 seconds;
+        /// Clock stamps of the awards each player received inside the last 60 seconds;
         /// dropped on Leave.
         /// </summary>
         readonly Dictionary<long, Queue<double>> _awards = new Dictionary<long, Queue<double>>();
@@ -47,14 +46,14 @@ namespace LordsLadies.Rules
         /// kills are simply not credited (murder rules still apply).
         public CreatureTable Creatures;
 
-        /// Whisper to a player (server chat while it is still theirs to hear).
+        /// A notice for one player.
         public Action<long, string> Notice;
         /// Their public state changed; rebroadcast. Fires at most once per change.
         public Action<long> Changed;
-        /// A crime happened; relay to every mod client and let rules act (first strike: chase).
+        /// A crime happened; passed on to other mods.
         public Action<CrimeInfo> Crime;
 
-        /// The per-game review set changed: next save writes it. The clock sets this too when
+        /// The stored data changed: the next save writes it. The clock sets this too when
         /// murder counts age out.
         public bool Dirty;
 
@@ -143,7 +142,7 @@ namespace LordsLadies.Rules
             };
         }
 
-        /// One call a second by the mod: count the play time of everyone online, run the
+        /// Called every server step: count the play time of everyone online, run the
         /// murder-count rules over it, expire the criminal clocks, prune the books.
         public void Tick(IEnumerable<long> online, double now, double dt)
         {
@@ -191,7 +190,7 @@ namespace LordsLadies.Rules
             if (!string.IsNullOrEmpty(text)) Notice?.Invoke(id, text);
         }
 
-        // ----- creature kills: docs/warfare.md section 10, decided here on the server -----
+        // ----- creature kills, decided here on the server -----
 
         public List<Credit> CreatureKilled(KillRequest request, double now)
         {
@@ -255,7 +254,7 @@ namespace LordsLadies.Rules
         // ----- combat: the books -----
 
         /// A player's hit landed on another player. Decides the aggression outcome; `Crime` is
-        /// emitted only on the actual first strike (the designed chase hook).
+        /// emitted only on the actual first strike.
         public HitResult PlayerHit(long attacker, long victim, double now, Vec3 where)
         {
             var result = new HitResult();
@@ -363,7 +362,7 @@ namespace LordsLadies.Rules
             return ReportResult.Recorded;
         }
 
-        // ----- operator commands (mod Reputation API, docs/design.md section 17) -----
+        // ----- operator commands (llrep and the LordsReputation API) -----
 
         public int AwardFame(long playerId, int offset)
         {

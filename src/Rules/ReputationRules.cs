@@ -15,7 +15,7 @@ namespace LordsLadies.Rules
         public const int MinKarma = -15000;
         public const int MaxKarma = 15000;
 
-        // ----- creature kills: the game's own value formula (docs/warfare.md section 10) -----
+        // ----- creature kills: the game's own value formula -----
 
         /// A hundredth of the creature's fame and karma. The divisions truncate toward zero, and
         /// the karma is negated.
@@ -102,7 +102,7 @@ namespace LordsLadies.Rules
 
         // ----- the words for how much something happened -----
 
-        /// The sizes the player-visible reputation lines use (docs/design.md section 4.3).
+        /// The sizes the player-visible reputation lines use.
         public enum Amount { None, Little, Some, Good, Lot }
 
         /// Buckets by the absolute change: 10 and under is little; over 10 is some; over 20 is
@@ -118,7 +118,7 @@ namespace LordsLadies.Rules
             return Amount.Little;
         }
 
-        // ----- sharing a creature kill out: docs/warfare.md section 10 -----
+        // ----- sharing a creature kill out -----
 
         public struct Share
         {

@@ -86,7 +86,7 @@ namespace LordsLadies.Rules
     /// How much of the fame and karma title a nameplate shows, stored and sent as 0 to 3.
     public enum RepStyle { Full, WordOnly, RankOnly, Hidden }
 
-    /// One character's whole record, server-side (docs/design.md section 13.2).
+    /// One character's whole record, server-side.
     public sealed class CharacterRecord
     {
         /// The persistent id a peer's word can be trusted to be (ZDOID.UserID), kept on the
@@ -100,7 +100,7 @@ namespace LordsLadies.Rules
         public string LastSeenUtc = "";
         public int Fame;
         public int Karma;
-        /// Seconds of their real, unpaused, online game worldtime - what the murder clocks tick
+        /// Seconds of their real, unpaused, online play time - what the murder clocks tick
         /// against, so they do not run while the player is away.
         public double PlaySeconds;
         public MurderState Murder = new MurderState();
@@ -108,10 +108,10 @@ namespace LordsLadies.Rules
         public int CreatureKills;
     }
 
-    /// The file (docs/design.md section 13.2).
+    /// The store's file.
     public sealed class StoreData
     {
-        /// The file format this build reads and writes (section 13.5).
+        /// The file format this build reads and writes.
         public const int Format = 1;
 
         /// Names the world the file was last written for; empty by default.

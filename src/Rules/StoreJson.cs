@@ -8,13 +8,13 @@ using Newtonsoft.Json.Linq;
 
 namespace LordsLadies.Rules
 {
-    /// Writes and reads the file shape of docs/design.md section 13.2 with the JSON library,
+    /// Writes and reads the store's file with the JSON library,
     /// not hand-written text: the reader falls back to defaults for wrong types, clamps
     /// negative counts and out-of-range values, and refuses a format it cannot know. Absent
-    /// fields take their defaults (section 13.5). Pure: no game types, no filesystem.
+    /// fields take their defaults. Pure: no game types, no filesystem.
     public static class StoreJson
     {
-        /// `Formatting.Indented` so a person can read the file (section 13.1#5).
+        /// `Formatting.Indented` so a person can read the file.
         public static string Write(StoreData data, string savedUtc)
         {
             // The capacity is a size hint only.
@@ -61,7 +61,7 @@ namespace LordsLadies.Rules
         }
 
         /// Throws `StoreTooNewException` for a format number the reader was not built for, so
-        /// the mod can switch its store read-only (section 13.5) instead of misreading it.
+        /// the mod can switch its store read-only instead of misreading it.
         public static StoreData Read(string json)
         {
             var root = JsonText.Object(json);
@@ -137,7 +137,7 @@ namespace LordsLadies.Rules
         }
     }
 
-    /// A file left behind by a newer release (section 13.5). The plugin serves it read-only.
+    /// A file left behind by a newer release. The plugin serves it read-only.
     public sealed class StoreTooNewException : Exception
     {
         public StoreTooNewException(string message) : base(message) { }
