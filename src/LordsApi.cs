@@ -79,7 +79,7 @@ namespace LordsLadies
         public static bool IsMurderer(long playerId) => NotorietyOf(playerId) == Notoriety.Red;
 
         /// <summary>
-        /// True if this lord or lady is a <e>criminal</e> - red <i>or</i> grey.
+        /// True if this lord or lady is a <i>criminal</i> - red <i>or</i> grey.
         ///
         /// <para>The one to use for "should this block laws or bounties": <see cref="IsMurderer"/> will
         /// run out half a minute before the window does, and would un-outlaw a wanted player early.</para>

@@ -124,7 +124,7 @@ namespace LordsLadies.Titles
         /// Odin's right pane - the parent of the scroll rect that holds the text.
         ///
         /// <para>Walked up from the text component rather than read off a field: the scroll rect
-        /// holds the <e>content</e>, its parent is the area, and that parent is what the panel
+        /// holds the <i>content</i>, its parent is the area, and that parent is what the panel
         /// should sit behind - a child of the content would scroll away with the words.</para>
         /// </summary>
         private static Transform TextArea(TextsDialog dialog)
@@ -241,7 +241,7 @@ namespace LordsLadies.Titles
     /// The topic in Odin's own list - the one place Odin decides what its sidebar holds.
     ///
     /// <para>A postfix, so it runs after whatever other builds have done to this method, and the
-    /// topic is added to <e>their</e> list too. It adds to <c>m_texts</c> and nothing else.</para>
+    /// topic is added to <i>their</i> list too. It adds to <c>m_texts</c> and nothing else.</para>
     /// </summary>
     [HarmonyPatch(typeof(TextsDialog), nameof(TextsDialog.UpdateTextsList))]
     internal static class CompendiumListPatch
