@@ -332,7 +332,7 @@ namespace LordsLadies.Reputation
                 if (pid.IsNone() || string.IsNullOrEmpty(p.m_name)) continue;
                 // The game marks attackers on the creature under s_attackers plus the player's
                 // name. Players without a character or a name are skipped.
-                if (zdo.GetBool(ZDOVars.s_attackers + p.m_name)) (beneficiaries ?? (beneficiaries = new List<ZDOID>())).Add(p.m_characterID);
+                if (zdo.GetBool(ZDOVars.s_attackers + p.m_name)) (beneficiaries ?? (beneficiaries = new List<ZDOID>())).Add(pid);
             }
             // If no current player attacked it, nobody is credited.
             if (beneficiaries == null) return;

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Text;
+using BepInEx.Configuration;
 using HarmonyLib;
 using UnityEngine;
 using UnityEngine.UI;
@@ -163,7 +164,7 @@ namespace LordsLadies.Titles
             string cycle = "Shift+F8";
             try
             {
-                BepInEx.Configuration.KeyboardShortcut key = LordsConfig.CycleTitleKey.Value;
+                KeyboardShortcut key = LordsConfig.CycleTitleKey.Value;
                 if (key.MainKey == KeyCode.None)
                 {
                     cycle = null;
