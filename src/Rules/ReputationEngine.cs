@@ -5,7 +5,7 @@ using System.Globalization;
 namespace LordsLadies.Rules
 {
     /// The whole reputation model in one place and runnable without the game. Everything calls
-    /// here: the game's events -> CreatureKilled / PlayerHit / PlayerDied / Report, the mod's operator
+    /// here: the C# events -> CreatureKilled / PlayerHit / PlayerDied / Report, the mod's operator
     /// commands -> Award* / Set* / Describe, and the server's step -> Tick.
     ///
     /// `now` is the server's clock in seconds; murder counts age with play time instead.
